@@ -45,7 +45,8 @@ namespace Splice.Helper.Core
                     Marshal.Copy(mem, binary_representation, 0, length);
                     // FileMode.Create truncates an existing file, so a retry after a partial write
                     // starts from empty.
-                    using (var stream = IsolatedStorageFile.GetUserStoreForAssembly ().OpenFile(SessionFile, FileMode.Create)) {
+                    using (var store = IsolatedStorageFile.GetUserStoreForAssembly ())
+                    using (var stream = store.OpenFile(SessionFile, FileMode.Create)) {
                         // CurrentUser scope means only the same Windows user can unprotect this
                         // data.
                         var protectedData = ProtectedData.Protect(binary_representation, null, EncryptionScope);
@@ -69,11 +70,12 @@ namespace Splice.Helper.Core
             length = 0;
             byte[] sessionRepresentation = null;
             try {
-                var store = IsolatedStorageFile.GetUserStoreForAssembly();
-                // The file can vanish between this check and the open. The open then throws inside
-                // Retry, and the read gives null.
-                if (store.FileExists(SessionFile)) {
-                    sessionRepresentation = ReadSession(store);
+                using (var store = IsolatedStorageFile.GetUserStoreForAssembly()) {
+                    // The file can vanish between this check and the open. The open then throws inside
+                    // Retry, and the read gives null.
+                    if (store.FileExists(SessionFile)) {
+                        sessionRepresentation = ReadSession(store);
+                    }
                 }
             }
             catch (IsolatedStorageException) { // Store doesn't exist probably, fail reading.
@@ -94,11 +96,12 @@ namespace Splice.Helper.Core
         public static void Clear()
         {
             try {
-                var store = IsolatedStorageFile.GetUserStoreForAssembly();
+                using (var store = IsolatedStorageFile.GetUserStoreForAssembly()) {
                     if (store.FileExists(SessionFile)) {
                         // A missing file is not an error, so clearing twice is harmless.
                         store.DeleteFile(SessionFile);
                     }
+                }
             }
             catch (IsolatedStorageException) {
                 // If this fails, then we didn't have a session. (i.e. Logged out w/o loggin in)
